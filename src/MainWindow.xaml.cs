@@ -136,8 +136,8 @@ namespace BMS_Display
 
         public static void DataReceived(IAsyncResult ar)
         {
-            UdpClient c = ((UdpState)(ar.AsyncState)).c;
-            IPEndPoint e = ((UdpState)(ar.AsyncState)).e;
+            UdpClient c = ((UdpState)ar.AsyncState).c;
+            IPEndPoint e = ((UdpState)ar.AsyncState).e;
 
             IPEndPoint filterIP = new IPEndPoint(System.Net.IPAddress.Any, 0);
 
@@ -210,7 +210,7 @@ namespace BMS_Display
         private static string GetValue(string[] args, ref int i)
         {
             string value = string.Empty;
-            if ((args.Length >= (i + 2)))
+            if (args.Length >= i + 2)
             {
                 i++;
                 value = args[i];
