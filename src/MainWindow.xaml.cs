@@ -139,13 +139,13 @@ namespace BMS_Display
             UdpClient c = ((UdpState)ar.AsyncState).c;
             IPEndPoint e = ((UdpState)ar.AsyncState).e;
 
-            IPEndPoint filterIP = new IPEndPoint(System.Net.IPAddress.Any, 0);
+            IPEndPoint receivedFrom = new IPEndPoint(System.Net.IPAddress.Any, 0);
 
-            Byte[] receiveBytes = c.EndReceive(ar, ref filterIP);
+            Byte[] receiveBytes = c.EndReceive(ar, ref receivedFrom);
 
             //is the remote sender blocked?
-            Boolean sameAddress = e.Address.Equals(filterIP.Address) || e.Address.Equals(System.Net.IPAddress.Any);
-            Boolean samePort = e.Port == filterIP.Port || e.Port == 0;
+            Boolean sameAddress = e.Address.Equals(receivedFrom.Address) || e.Address.Equals(System.Net.IPAddress.Any);
+            Boolean samePort = e.Port == receivedFrom.Port || e.Port == 0;
             if (sameAddress && samePort)
             {
                 string input = Encoding.ASCII.GetString(receiveBytes);
